@@ -1,0 +1,204 @@
+// ReaderSim: a stand-in for the UHF RFID reader device, not the device itself. It listens on a loopback
+// address (a setting) on port 8090 for commands, frames and checks CRC as SReaderAPI does, keeps the
+// reader's state (module, version, serial number, radio settings...) and answers every command from it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace ReaderSim
+{
+    public partial class SimReader
+    {
+        public const int CommandPort = 8090;
+        public const int GpioPort = 8091;
+
+        // reply status codes besides 0x00 (success)
+        public const int StatusParameter = 0xFF;    // a value out of range
+        public const int StatusUnknown = 0xFE;      // a command this reader does not know
+
+        public readonly string Address;
+        public readonly int Module;
+        public Action<string> Log;
+
+        readonly IPAddress address;
+        readonly object sync = new object();
+        readonly List<Stream> commandClients = new List<Stream>();
+        readonly List<TcpListener> listeners = new List<TcpListener>();
+        volatile bool running;
+
+        byte[] version = { 2, 5, 0, 1 };
+        uint serialNo = 0x20261213;
+        int trType = 0x01;
+        int maxFre = (2 << 6) | 49, minFre = 0;     // band in MaxFre's top two bits, channels below
+        int power = 30, scanTime = 10, antMask = 0x01, checkAnt = 0;
+
+        public SimReader(string address, int module)
+        {
+            Address = address;
+            this.address = IPAddress.Parse(address);
+            Module = module;
+        }
+
+        public void Start()
+        {
+            running = true;
+            Listen(CommandPort, commandClients, ServeCommands);
+        }
+
+        public void Stop()
+        {
+            running = false;
+            foreach (var listener in listeners)
+                listener.Stop();
+            lock (commandClients)
+                foreach (var client in commandClients)
+                    client.Close();
+        }
+
+        void Listen(int port, List<Stream> clients, Action<Stream> serve)
+        {
+            var listener = new TcpListener(address, port);
+            listener.Start();
+            listeners.Add(listener);
+            Background(() =>
+            {
+                while (running)
+                {
+                    TcpClient client;
+                    try { client = listener.AcceptTcpClient(); }
+                    catch (Exception) { return; }
+                    client.NoDelay = true;
+                    Stream stream = client.GetStream();
+                    lock (clients) clients.Add(stream);
+                    Background(() =>
+                    {
+                        try { serve(stream); }
+                        catch (IOException) { }
+                        catch (ObjectDisposedException) { }
+                        finally
+                        {
+                            lock (clients) clients.Remove(stream);
+                            client.Close();
+                        }
+                    });
+                }
+            });
+        }
+
+        static void Background(ThreadStart start)
+        {
+            var thread = new Thread(start);
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        void ServeCommands(Stream stream)
+        {
+            while (true)
+            {
+                int len = stream.ReadByte();
+                if (len < 0)
+                    return;
+                byte[] frame = new byte[len + 1];
+                frame[0] = (byte)len;
+                ReadFully(stream, frame, 1, len);
+                if (len < 4 || Crc(frame, frame.Length) != 0)
+                {
+                    Say("dropped a frame with a bad CRC");
+                    continue;
+                }
+                byte[] data = new byte[len - 4];
+                Array.Copy(frame, 3, data, 0, data.Length);
+                lock (sync)
+                {
+                    Say("command 0x" + frame[2].ToString("X2") + " " + BitConverter.ToString(data));
+                    Handle(stream, frame[2], data);
+                }
+            }
+        }
+
+        void Handle(Stream s, int cmd, byte[] d)
+        {
+            switch (cmd)
+            {
+                case 0x21:
+                    Reply(s, cmd, 0, version[0], version[1], Module, trType, maxFre, minFre, power,
+                        scanTime, antMask & 0xFF, 0, 0, checkAnt);
+                    break;
+                case 0x4C:
+                    Reply(s, cmd, 0, (int)(serialNo >> 24), (int)(serialNo >> 16), (int)(serialNo >> 8), (int)serialNo);
+                    break;
+                case 0xB4:
+                    Reply(s, cmd, 0, version[0], version[1], version[2], version[3]);
+                    break;
+                default:
+                    Reply(s, cmd, StatusUnknown);
+                    break;
+            }
+        }
+
+        void Say(string message)
+        {
+            var log = Log;
+            if (log != null)
+                log(message);
+        }
+
+        static void ReadFully(Stream s, byte[] buffer, int offset, int count)
+        {
+            while (count > 0)
+            {
+                int n = s.Read(buffer, offset, count);
+                if (n <= 0)
+                    throw new IOException("connection closed");
+                offset += n;
+                count -= n;
+            }
+        }
+
+        void Reply(Stream s, int cmd, int status, params int[] data)
+        {
+            var bytes = new byte[data.Length];
+            for (int i = 0; i < data.Length; i++)
+                bytes[i] = (byte)data[i];
+            Send(s, Frame(cmd, status, bytes));
+        }
+
+        void Send(Stream s, byte[] frame)
+        {
+            lock (s)
+                s.Write(frame, 0, frame.Length);
+        }
+
+        /// <summary>[Len][Adr][Cmd][Status][Data...][CRC-LSB][CRC-MSB], Len counting the bytes after itself.</summary>
+        byte[] Frame(int cmd, int status, byte[] data)
+        {
+            byte[] frame = new byte[data.Length + 6];
+            frame[0] = (byte)(frame.Length - 1);
+            frame[1] = 0x00;
+            frame[2] = (byte)cmd;
+            frame[3] = (byte)status;
+            Array.Copy(data, 0, frame, 4, data.Length);
+            int crc = Crc(frame, frame.Length - 2);
+            frame[frame.Length - 2] = (byte)crc;
+            frame[frame.Length - 1] = (byte)(crc >> 8);
+            return frame;
+        }
+
+        /// <summary>CRC-16, preset 0xFFFF, reflected polynomial 0x8408; over a frame with its CRC it gives 0.</summary>
+        static int Crc(byte[] bytes, int length)
+        {
+            int crc = 0xFFFF;
+            for (int i = 0; i < length; i++)
+            {
+                crc ^= bytes[i];
+                for (int j = 0; j < 8; j++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0x8408 : crc >> 1;
+            }
+            return crc;
+        }
+    }
+}
