@@ -34,12 +34,30 @@ namespace ReaderSim
         int trType = 0x01;
         int maxFre = (2 << 6) | 49, minFre = 0;     // band in MaxFre's top two bits, channels below
         int power = 30, scanTime = 10, antMask = 0x01, checkAnt = 0;
+        int[] antPower;
+        int writePower = 0, tagLength = 0, buzzer = 1;
+        // heartbeat time, retry times, profile, DRM and return loss: set with bit 7, read without it
+        readonly Dictionary<int, int> registers = new Dictionary<int, int>
+        {
+            { 0x78, 10 }, { 0x7B, 3 }, { 0x7F, 1 }, { 0x90, 0 }, { 0x6E, 6 }
+        };
+        byte[] network;     // ip, mask, gateway; SetIP stores it for the next restart
 
         public SimReader(string address, int module)
         {
             Address = address;
             this.address = IPAddress.Parse(address);
             Module = module;
+            antPower = new int[AntennaCount];
+            for (int i = 0; i < antPower.Length; i++)
+                antPower[i] = power;
+            byte[] ip = this.address.GetAddressBytes();
+            network = new byte[] { ip[0], ip[1], ip[2], ip[3], 255, 255, 255, 0, ip[0], ip[1], ip[2], 1 };
+        }
+
+        public int AntennaCount
+        {
+            get { return Module == 39 ? 16 : Module == 38 ? 8 : Module == 32 ? 4 : 1; }
         }
 
         public void Start()
@@ -134,11 +152,95 @@ namespace ReaderSim
                 case 0xB4:
                     Reply(s, cmd, 0, version[0], version[1], version[2], version[3]);
                     break;
+                case 0x2F:      // one power for every antenna, or one per antenna
+                    if (d.Length != 1 && d.Length != antPower.Length || Array.Exists(d, p => p > 33))
+                    {
+                        Reply(s, cmd, StatusParameter);
+                        break;
+                    }
+                    for (int i = 0; i < antPower.Length; i++)
+                        antPower[i] = d.Length == 1 ? d[0] : d[i];
+                    power = antPower[0];
+                    Reply(s, cmd, 0);
+                    break;
+                case 0x94:
+                    Reply(s, cmd, 0, antPower);
+                    break;
+                case 0x79:
+                    writePower = d[0];
+                    Reply(s, cmd, 0);
+                    break;
+                case 0x7A:
+                    Reply(s, cmd, 0, writePower);
+                    break;
+                case 0x22:      // band in the top two bits of MaxFre, channel indexes below
+                    if ((d[0] & 0x3F) >= Channels[d[0] >> 6] || d[1] > (d[0] & 0x3F))
+                    {
+                        Reply(s, cmd, StatusParameter);
+                        break;
+                    }
+                    maxFre = d[0];
+                    minFre = d[1];
+                    Reply(s, cmd, 0);
+                    break;
+                case 0x25:
+                    scanTime = d[0];
+                    Reply(s, cmd, 0);
+                    break;
+                case 0x3F:      // module 32: mask; 38: 0, 0, mask 1-8; 39: 0, mask 9-16, mask 1-8
+                    int mask = d.Length == 1 ? d[0] : (d[1] << 8) | d[2];
+                    if (mask == 0 || mask >> AntennaCount != 0)
+                    {
+                        Reply(s, cmd, StatusParameter);
+                        break;
+                    }
+                    antMask = mask;
+                    Reply(s, cmd, 0);
+                    break;
+                case 0x66:
+                    checkAnt = d[0];
+                    Reply(s, cmd, 0);
+                    break;
+                case 0x78:
+                case 0x7B:
+                case 0x7F:
+                case 0x90:
+                case 0x6E:
+                    if ((d[0] & 0x80) == 0)
+                    {
+                        Reply(s, cmd, 0, registers[cmd]);
+                        break;
+                    }
+                    registers[cmd] = d[0] & 0x7F;
+                    Reply(s, cmd, 0);
+                    break;
+                case 0x70:
+                    tagLength = d[0];
+                    Reply(s, cmd, 0);
+                    break;
+                case 0x40:
+                    buzzer = d[0];
+                    Reply(s, cmd, 0);
+                    break;
+                case 0xB1:      // no reply
+                    if (d.Length == 12)
+                        network = d;
+                    break;
+                case 0xB3:
+                    var reply = new byte[13];
+                    Array.Copy(network, 0, reply, 1, 12);
+                    Send(s, Frame(cmd, 0, reply));
+                    break;
+                case 0x28:      // the host's heartbeat: no reply
+                    break;
                 default:
                     Reply(s, cmd, StatusUnknown);
                     break;
             }
         }
+
+        // channels of the bands EU, China, US and Korea
+        static readonly int[] Channels = { 15, 20, 50, 33 };
 
         void Say(string message)
         {

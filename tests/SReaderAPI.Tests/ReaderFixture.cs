@@ -18,10 +18,16 @@ namespace SReaderAPI.Tests
 
         public ReaderFixture(int module = 32)
         {
-            Sim = new SimReader("127.0.0." + Interlocked.Increment(ref lastHost), module);
-            Sim.Start();
+            Sim = StartSim(module);
             Reader = new SerialReader(Sim.Address, new SerialTransportTCP(Sim.Address));
             Reader.Connect();
+        }
+
+        public static SimReader StartSim(int module = 32)
+        {
+            var sim = new SimReader("127.0.0." + Interlocked.Increment(ref lastHost), module);
+            sim.Start();
+            return sim;
         }
 
         public void Dispose()
