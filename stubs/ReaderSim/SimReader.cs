@@ -1,6 +1,6 @@
 // ReaderSim: a stand-in for the UHF RFID reader device, not the device itself. It listens on a loopback
 // address (a setting) on port 8090 for commands, frames and checks CRC as SReaderAPI does, keeps the
-// reader's state (module, version, serial number, radio settings...) and answers every command from it.
+// reader's state (module, version, serial number, radio settings, tags...) and answers every command from it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +22,8 @@ namespace ReaderSim
         public readonly string Address;
         public readonly int Module;
         public Action<string> Log;
+        /// <summary>When set, every reply leaves with a broken CRC, as on a noisy line.</summary>
+        public volatile bool Noise;
 
         readonly IPAddress address;
         readonly object sync = new object();
@@ -64,6 +66,7 @@ namespace ReaderSim
         {
             running = true;
             Listen(CommandPort, commandClients, ServeCommands);
+            Background(ReadByItself);
         }
 
         public void Stop()
@@ -133,7 +136,12 @@ namespace ReaderSim
                 lock (sync)
                 {
                     Say("command 0x" + frame[2].ToString("X2") + " " + BitConverter.ToString(data));
-                    Handle(stream, frame[2], data);
+                    try { Handle(stream, frame[2], data); }
+                    catch (Exception e) when (e is IndexOutOfRangeException || e is ArgumentException)
+                    {
+                        Reply(stream, frame[2], StatusParameter);
+                    }
+                    lastCommand = DateTime.UtcNow;
                 }
             }
         }
@@ -233,6 +241,33 @@ namespace ReaderSim
                     break;
                 case 0x28:      // the host's heartbeat: no reply
                     break;
+                case 0x01:
+                    Inventory(s, d);
+                    break;
+                case 0x93:      // stop: an inventory here ends by itself; no reply
+                    break;
+                case 0x19:
+                    InventoryMix(s, d);
+                    break;
+                case 0x75:
+                    SetRealTimeParam(d);
+                    Reply(s, cmd, 0);
+                    break;
+                case 0x76:
+                    readMode = d[0];
+                    if (readMode == 1)
+                        cache.Clear();
+                    Reply(s, cmd, 0);
+                    break;
+                case 0x77:
+                    Send(s, Frame(cmd, 0, RealTimeParam()));
+                    break;
+                case 0x71:
+                    Reply(s, cmd, 0, tagLength);
+                    break;
+                case 0x74:
+                    Reply(s, cmd, 0, cache.Count >> 8, cache.Count);
+                    break;
                 default:
                     Reply(s, cmd, StatusUnknown);
                     break;
@@ -287,6 +322,8 @@ namespace ReaderSim
             int crc = Crc(frame, frame.Length - 2);
             frame[frame.Length - 2] = (byte)crc;
             frame[frame.Length - 1] = (byte)(crc >> 8);
+            if (Noise)
+                frame[frame.Length - 1] ^= 0xFF;
             return frame;
         }
 
