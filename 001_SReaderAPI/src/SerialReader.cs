@@ -1841,7 +1841,7 @@ namespace SReaderAPI {
                 send.setu8(readData.len);
                 send.setu32(readData.password);
                 send.setu8((int)filter.bank);
-                send.setu8(filter.maskAdr);
+                send.setu16(filter.maskAdr);
                 send.setu8(filter.maskLen);
                 send.setbytes(filter.maskData);
             }

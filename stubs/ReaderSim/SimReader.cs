@@ -241,6 +241,15 @@ namespace ReaderSim
                     break;
                 case 0x28:      // the host's heartbeat: no reply
                     break;
+                case 0x02:
+                case 0x03:
+                case 0x04:
+                case 0x05:
+                case 0x06:
+                case 0x07:
+                case 0x0F:
+                    Memory(s, cmd, d);
+                    break;
                 case 0x01:
                     Inventory(s, d);
                     break;
