@@ -2180,6 +2180,16 @@ namespace SReaderAPI {
 
         public override void Gpi_Listeners_stop()
         {
+            Thread thread = gpio_thread;
+            isGpi = false;
+            if (transportTCP != null)
+            {
+                transportTCP.Shutdown();
+                transportTCP = null;
+            }
+            if (thread != null)
+                thread.Join();
+            gpio_thread = null;
         }
         private void Recive()
         {
@@ -2205,8 +2215,11 @@ namespace SReaderAPI {
             }
             catch( Exception e)
             {
-                isGpi = false;
-                OnReadException(new ReaderException(e.Message));
+                if (isGpi)
+                {
+                    isGpi = false;
+                    OnReadException(new ReaderException(e.Message));
+                }
                 Console.WriteLine("error111:"+e.Message);
             }
             gpio_thread = null;

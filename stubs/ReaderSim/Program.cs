@@ -22,7 +22,7 @@ namespace ReaderSim
             reader.Log = Console.WriteLine;
             reader.Start();
             Console.WriteLine("ReaderSim (reader stand-in), module " + module + ", on " + address
-                + ":" + SimReader.CommandPort + ". Ctrl+C stops.");
+                + ":" + SimReader.CommandPort + " (commands) and :" + SimReader.GpioPort + " (GPIO). Ctrl+C stops.");
             Thread.Sleep(Timeout.Infinite);
         }
     }

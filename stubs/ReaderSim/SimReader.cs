@@ -1,6 +1,7 @@
 // ReaderSim: a stand-in for the UHF RFID reader device, not the device itself. It listens on a loopback
-// address (a setting) on port 8090 for commands, frames and checks CRC as SReaderAPI does, keeps the
-// reader's state (module, version, serial number, radio settings, tags...) and answers every command from it.
+// address (a setting) on port 8090 for commands and 8091 for GPIO, frames and checks CRC as SReaderAPI
+// does, keeps the reader's state (module, version, serial number, radio settings, tags...) and answers
+// every command from it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -66,7 +67,9 @@ namespace ReaderSim
         {
             running = true;
             Listen(CommandPort, commandClients, ServeCommands);
+            Listen(GpioPort, gpioClients, ServeGpio);
             Background(ReadByItself);
+            Background(KeepGpioAlive);
         }
 
         public void Stop()
@@ -74,9 +77,10 @@ namespace ReaderSim
             running = false;
             foreach (var listener in listeners)
                 listener.Stop();
-            lock (commandClients)
-                foreach (var client in commandClients)
-                    client.Close();
+            foreach (var clients in new[] { commandClients, gpioClients })
+                lock (clients)
+                    foreach (var client in clients)
+                        client.Close();
         }
 
         void Listen(int port, List<Stream> clients, Action<Stream> serve)
@@ -123,6 +127,11 @@ namespace ReaderSim
                 int len = stream.ReadByte();
                 if (len < 0)
                     return;
+                if (len == 0xFF)
+                {
+                    FirmwareChunk(stream);
+                    continue;
+                }
                 byte[] frame = new byte[len + 1];
                 frame[0] = (byte)len;
                 ReadFully(stream, frame, 1, len);
