@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Collections.ObjectModel;
 using SReaderAPI;
+using Gen2 = SReaderAPI.Gen2;
 
 namespace SReaderWPF
 {
