@@ -217,6 +217,7 @@ namespace SReaderWPF
             {
                 if (reader != null && !isFirst)
                 {
+                    getAnt();
                     isFirst = true;
                 }
 
