@@ -46,7 +46,7 @@ namespace SReaderWPF
             Console.WriteLine("ctMenuItem_Click");
             ctMenu.Visibility = Visibility.Hidden;
             // Cases match the menu header text exactly, so renaming a header in XAML leaves its
-            // case unreached. Two of the cases do nothing.
+            // case unreached.
             switch ((sender as MenuItem).Header.ToString())
             {
                 case "读写器信息":
@@ -65,6 +65,9 @@ namespace SReaderWPF
                     WriteTag.Load(reader);
                     break;
                 case "锁标签":
+                    tiLockTag.Focus();
+                    tiLockTag.Visibility = Visibility.Visible;
+                    LockTag.Load(reader);
                     break;
                 case "GPIO":
                     tiGpioInfo.Focus();
@@ -72,6 +75,9 @@ namespace SReaderWPF
                     GpioControl.Load(reader);
                     break;
                 case "IP设置":
+                    tiIpInfo.Focus();
+                    tiIpInfo.Visibility = Visibility.Visible;
+                    IpInfo.Load(reader);
                     break;
             }
 
