@@ -29,7 +29,7 @@ namespace SReaderWPF
 
         private void images1_MouseDown(object sender, MouseButtonEventArgs e)
         {
-
+            ctMenu.Visibility = Visibility.Visible;
         }
 
         private void tiReaderInfo_GotFocus(object sender, RoutedEventArgs e)
