@@ -173,6 +173,7 @@ namespace SReaderAPI {
         public override void ShutDown()
         {
             handlerRemove();            
+            isReal = false;
             if (gpio_thread != null)
             {
                 gpio_thread.Abort();
@@ -1800,7 +1801,8 @@ namespace SReaderAPI {
             if (real_thread != null)
             {
                 isReal = false;
-                Thread.Sleep(200);
+                if (Thread.CurrentThread != real_thread)
+                    real_thread.Join();
                 real_thread = null;
             }
         }
@@ -2152,7 +2154,11 @@ namespace SReaderAPI {
             send.setu8(time);
             send.setu8(0x00);
             send.setu8(0x00);
-            transportTCP.SendBytes(send.data.Length, send.data, 0);
+            send.data[0] = (byte)(send.writeIndex + 1);
+            int crc = calcCrc(send.data, send.writeIndex);
+            send.setu8(crc & 0xff);
+            send.setu8((crc >> 8) & 0xff);
+            transportTCP.SendBytes(send.writeIndex, send.data, 0);
             if (gpio_thread == null)
             {
                 transportTCP.Shutdown();
@@ -2257,23 +2263,25 @@ namespace SReaderAPI {
         }
         public override void FirmWare_Update(string firmwarePath)
         {
-            FileStream _firmwareStream = new FileStream(firmwarePath, FileMode.Open, FileAccess.Read);
-            BinaryReader br = new BinaryReader(_firmwareStream);
-            FileInfo _firmwareFile = new FileInfo(firmwarePath);
-            long _firmwareLength = _firmwareFile.Length;
-            int rt_code = 0;
-            UInt32 d = 0;
-            while (_firmwareLength > 0)
+            using (FileStream _firmwareStream = new FileStream(firmwarePath, FileMode.Open, FileAccess.Read))
+            using (BinaryReader br = new BinaryReader(_firmwareStream))
             {
-                byte[] data = br.ReadBytes(240);
-                if (data.Length == 0)
-                    throw new ArgumentException("Firmware _stream too short.  Ran out of data before reaching declared length.");
+                FileInfo _firmwareFile = new FileInfo(firmwarePath);
+                long _firmwareLength = _firmwareFile.Length;
+                int rt_code = 0;
+                UInt32 d = 0;
+                while (_firmwareLength > 0)
+                {
+                    byte[] data = br.ReadBytes(240);
+                    if (data.Length == 0)
+                        throw new ArgumentException("Firmware _stream too short.  Ran out of data before reaching declared length.");
 
-                rt_code = writeFlash(data.Length, data, 0);
-                if (rt_code < 0)
-                    throw new ArgumentException("failed");
-                d += (uint)data.Length;
-                _firmwareLength -= data.Length;
+                    rt_code = writeFlash(data.Length, data, 0);
+                    if (rt_code < 0)
+                        throw new ArgumentException("failed");
+                    d += (uint)data.Length;
+                    _firmwareLength -= data.Length;
+                }
             }
         }
 

@@ -34,20 +34,27 @@ namespace ReaderSim
         }
 
         /// <summary>
-        /// SetGPO sends 256 raw bytes: [1] 0xFF, [2] 0xB2, [3] pin, [4] level. The output drives the input
-        /// of the same pin, whose level goes to every GPIO connection as a 7-byte frame, pin at [3], level at [4].
+        /// SetGPO sends a frame: Len, 0xFF, 0xB2, pin, level, time, 0, 0, CRC; a bad CRC drops it. The output
+        /// drives the input of the same pin, whose level goes to every GPIO connection as a 7-byte frame, pin
+        /// at [3], level at [4].
         /// </summary>
         void ServeGpio(Stream stream)
         {
-            byte[] command = new byte[256];
             while (true)
             {
-                ReadFully(stream, command, 0, command.Length);
-                if (command[1] == 0xFF && command[2] == 0xB2)
+                int len = stream.ReadByte();
+                if (len < 0)
+                    return;
+                byte[] command = new byte[len + 1];
+                command[0] = (byte)len;
+                ReadFully(stream, command, 1, len);
+                if (len < 6 || Crc(command, command.Length) != 0 || command[2] != 0xB2)
                 {
-                    Say("GPO " + command[3] + " level " + command[4]);
-                    ToGpioClients(Frame(0xB2, command[3], new[] { command[4] }));
+                    Say("dropped a GPIO frame");
+                    continue;
                 }
+                Say("GPO " + command[3] + " level " + command[4]);
+                ToGpioClients(Frame(0xB2, command[3], new[] { command[4] }));
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using SReaderAPI.Gen2;
 using Xunit;
@@ -83,11 +84,24 @@ namespace SReaderAPI.Tests
                 r.RealTimeReadStop();
                 Assert.Equal(new[] { Epc1, Epc2 }, tags.Select(t => t.EpcString).Distinct().OrderBy(e => e));
 
+                // the reader is quiet for a while after a command: the stop still waits for the reading thread
+                r.GetReadMode();
+                r.RealTimeReadStart();
+                r.RealTimeReadStop();
+                int seen = tags.Count;
+                Thread.Sleep(600);
+                Assert.Equal(seen, tags.Count);
+
                 r.SetReadMode(0);
                 Assert.Equal(0, r.GetReadMode());
                 Assert.Equal(2, r.GetCacheTagNum());
                 r.SetTagLength(1);
                 Assert.Equal(1, r.GetCacheTagLength());
+
+                r.RealTimeReadStart();
+                var thread = (Thread)typeof(SerialReader).GetField("real_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(r);
+                r.ShutDown();
+                Assert.True(thread.Join(3000));
             }
         }
 
