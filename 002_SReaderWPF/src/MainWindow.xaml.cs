@@ -20,6 +20,7 @@ namespace SReaderWPF
     {
         private SReader reader = null;
         private int module=0;
+        private int type=0;
         public MainWindow()
         {
             InitializeComponent();
@@ -92,6 +93,7 @@ namespace SReaderWPF
             Console.WriteLine("readerChangeEvent");
             // The module value is kept so that later loads of the inventory panel receive it.
             this.module = module;
+            this.type = type;
             this.reader = reader;
             if (null != reader)
             {
@@ -142,7 +144,7 @@ namespace SReaderWPF
 
         /// <summary>
         /// While the inventory panel reports true, every tab except the inventory tab is disabled.
-        /// False restores them all.
+        /// False restores them, the GPIO and IP tabs only for type 0, as readerChangeEvent does.
         /// </summary>
         private void inver_ChangeEvent(bool value)
         {
@@ -159,8 +161,8 @@ namespace SReaderWPF
                 this.tiReaderInfo.IsEnabled = true;
                 this.tiWriteTag.IsEnabled = true;
                 this.tiLockTag.IsEnabled = true;
-                this.tiGpioInfo.IsEnabled = true;
-                this.tiIpInfo.IsEnabled = true;
+                this.tiGpioInfo.IsEnabled = 0 == type;
+                this.tiIpInfo.IsEnabled = 0 == type;
             }
         }
 
@@ -169,8 +171,8 @@ namespace SReaderWPF
             if (null != reader)
             {
                 Invertery.Load(reader,module);
-                // The handler only sets fixed IsEnabled values, so extra subscriptions from
-                // repeated focus leave the same end state.
+                // Removed first, so repeated focus keeps a single subscription.
+                Invertery.ChangeControlEvent -= new ChangeControlHandler(inver_ChangeEvent);
                 Invertery.ChangeControlEvent += new ChangeControlHandler(inver_ChangeEvent);
             }
             else
@@ -226,6 +228,7 @@ namespace SReaderWPF
             if (null != reader)
             {
                 GpioControl.Load(reader);
+                GpioControl.gpiTrigerEvent -=new GpiTrigerHandler(gpi_ChangeEvent);
                 GpioControl.gpiTrigerEvent +=new GpiTrigerHandler(gpi_ChangeEvent);
             }
         }

@@ -184,13 +184,13 @@ namespace SReaderWPF
             {
                 isRead = true;
                 isThread = true;
+                // The 50 ms display timer starts at once (due time 0), before the thread, and is
+                // disposed by startRead when the loop ends or fails.
+                threadingTimer2 = new System.Threading.Timer(theout1, null, 0, 50);
+
                 thread = new Thread(startRead);
                 thread.IsBackground = true;
                 thread.Start();
-
-                // The 50 ms display timer starts at once (due time 0) and is disposed by startRead
-                // when the loop ends.
-                threadingTimer2 = new System.Threading.Timer(theout1, null, 0, 50);
 
                 //:创建定时器
                 threadingTimer = new System.Timers.Timer(3000);
@@ -236,8 +236,9 @@ namespace SReaderWPF
                     reader.ReadException -= new EventHandler<ReaderExceptionEventArgs>(ReadException);
                     btnStartListener.Content = "StartListen";
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show(ex.Message, "SReader", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -294,7 +295,7 @@ namespace SReaderWPF
         /// <summary>
         /// Loops on inventory until isRead turns false. Tags reach the grid through the TagRead
         /// event. On an exception, isThread is cleared so the next trigger can start a new scan,
-        /// but the 50 ms timer is not disposed.
+        /// and the 50 ms timer is disposed as well.
         /// </summary>
         private void startRead()
         {
@@ -315,6 +316,7 @@ namespace SReaderWPF
             catch (Exception ex)
             {
                 isThread = false;
+                threadingTimer2.Dispose();
                 MessageBox.Show("Error:" + ex.Message, "SReader", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
@@ -379,13 +381,27 @@ namespace SReaderWPF
             }
             if (btnInvertry.Content.Equals("TrigerRead"))
             {
-                reader.GpioStatus += new EventHandler<GpioStatusEventArgs>(GpioStatus_startRead);
-                reader.ReadException += new EventHandler<ReaderExceptionEventArgs>(ReadException);
-                reader.TagRead += new EventHandler<TagReadDataEventArgs>(TagRead);
-                reader.Gpi_Listeners_start();
-                btnInvertry.Content = "Stop";
-                if (gpiTrigerEvent != null)
-                    gpiTrigerEvent(true);
+                try
+                {
+                    reader.GpioStatus += new EventHandler<GpioStatusEventArgs>(GpioStatus_startRead);
+                    reader.ReadException += new EventHandler<ReaderExceptionEventArgs>(ReadException);
+                    reader.TagRead += new EventHandler<TagReadDataEventArgs>(TagRead);
+                    reader.Gpi_Listeners_start();
+                    btnInvertry.Content = "Stop";
+                    if (gpiTrigerEvent != null)
+                        gpiTrigerEvent(true);
+                }
+                catch (Exception ex)
+                {
+                    // The handlers attached above are taken off again when the listener does not start.
+                    if (reader != null)
+                    {
+                        reader.GpioStatus -= new EventHandler<GpioStatusEventArgs>(GpioStatus_startRead);
+                        reader.TagRead -= new EventHandler<TagReadDataEventArgs>(TagRead);
+                        reader.ReadException -= new EventHandler<ReaderExceptionEventArgs>(ReadException);
+                    }
+                    MessageBox.Show(ex.Message, "SReader", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
             else
             {

@@ -100,7 +100,7 @@ namespace SReaderWPF
         {
             // The access password is read as hex. Eight digits fill 32 bits, so FFFFFFFF parses to
             // -1.
-            if (tbPassWord.Text.Length < 8)
+            if (tbPassWord.Text.Length != 8)
             {
                 MessageBox.Show("Wrong length", "Error");
                 return;
@@ -112,15 +112,15 @@ namespace SReaderWPF
                 MessageBox.Show("Wrong length", "Error");
                 return;
             }
-            byte[] data = new byte[200];
-            // exe write epc with pc
-            byte epcLength = Convert.ToByte(tbEpc.Text.Length / 2);
-            data = HexStringToByteArray(tbEpc.Text);
-            Console.WriteLine("length:" + epcLength);
-            Console.WriteLine("length11:" + data.Length);
-            int accessPWD = Convert.ToInt32(tbPassWord.Text, 16);
             try
             {
+                byte[] data = new byte[200];
+                // exe write epc with pc
+                byte epcLength = Convert.ToByte(tbEpc.Text.Length / 2);
+                data = HexStringToByteArray(tbEpc.Text);
+                Console.WriteLine("length:" + epcLength);
+                Console.WriteLine("length11:" + data.Length);
+                int accessPWD = Convert.ToInt32(tbPassWord.Text, 16);
                 // The length is passed in words. For example, 24 hex characters give 12 bytes, and
                 // 12 / 2 = 6 words.
                 WriteData message = new WriteData((byte)(epcLength/2), data, accessPWD);
@@ -159,66 +159,73 @@ namespace SReaderWPF
 
         private void btnWrite_Click(object sender, RoutedEventArgs e)
         {
-            Bank bank = (Bank)cbRegion.SelectedIndex;
-            // Address and length are parsed as decimal, while the data and password are parsed as
-            // hex.
-            int addr = Convert.ToInt32(tbWriteAddr.Text);
-            int wlength = Convert.ToInt32(tbWriteLength.Text);
-            byte[] data = HexStringToByteArray(tbNewData.Text);
-            Console.WriteLine("len1" + wlength);
-            Console.WriteLine("len2" + data.Length);
-            int accessPWD = Convert.ToInt32(tbWritePassWord.Text, 16);
-            // With the PC option, the write starts at word 1 of the EPC bank, which holds the PC.
-            // The length grows by one word and the computed PC from lbPc is prepended to the data.
-            if (cbPc.IsChecked.Value && (1 == cbRegion.SelectedIndex))
+            try
             {
-                addr = 1;
-                wlength += 1;
-                data = HexStringToByteArray((lbPc.Content as string) + tbNewData.Text);
-                for (int i = 0; i < data.Length; i++)
-                    Console.Write(data[i].ToString("X2"));
-                Console.WriteLine("");
-            }
-            // The same write request serves both the EPC-addressed path and the mask-addressed
-            // path.
-            WriteData wMessage = new WriteData(bank, addr, wlength, data, accessPWD);
-            if (rbEPC.IsChecked.Value)
-            {
-                if (tbEPC.Text == "")
+                Bank bank = (Bank)cbRegion.SelectedIndex;
+                // Address and length are parsed as decimal, while the data and password are parsed as
+                // hex.
+                int addr = Convert.ToInt32(tbWriteAddr.Text);
+                int wlength = Convert.ToInt32(tbWriteLength.Text);
+                byte[] data = HexStringToByteArray(tbNewData.Text);
+                Console.WriteLine("len1" + wlength);
+                Console.WriteLine("len2" + data.Length);
+                int accessPWD = Convert.ToInt32(tbWritePassWord.Text, 16);
+                // With the PC option, the write starts at word 1 of the EPC bank, which holds the PC.
+                // The length grows by one word and the computed PC from lbPc is prepended to the data.
+                if (cbPc.IsChecked.Value && (1 == cbRegion.SelectedIndex))
                 {
-                    MessageBox.Show("Wrong epc", "Error");
-                    return;
+                    addr = 1;
+                    wlength += 1;
+                    data = HexStringToByteArray((lbPc.Content as string) + tbNewData.Text);
+                    for (int i = 0; i < data.Length; i++)
+                        Console.Write(data[i].ToString("X2"));
+                    Console.WriteLine("");
                 }
-                byte[] epc = HexStringToByteArray(tbEPC.Text);
-                try
+                // The same write request serves both the EPC-addressed path and the mask-addressed
+                // path.
+                WriteData wMessage = new WriteData(bank, addr, wlength, data, accessPWD);
+                if (rbEPC.IsChecked.Value)
                 {
-                    reader.WriteMemory(epc, wMessage, null);
-                    MessageBox.Show("Success", "SReader", MessageBoxButton.OK, MessageBoxImage.Information);
-                }
-                catch (Exception exc)
-                {
-                    MessageBox.Show(exc.Message, "SReader", MessageBoxButton.OK, MessageBoxImage.Error);
-                }
+                    if (tbEPC.Text == "")
+                    {
+                        MessageBox.Show("Wrong epc", "Error");
+                        return;
+                    }
+                    byte[] epc = HexStringToByteArray(tbEPC.Text);
+                    try
+                    {
+                        reader.WriteMemory(epc, wMessage, null);
+                        MessageBox.Show("Success", "SReader", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                    catch (Exception exc)
+                    {
+                        MessageBox.Show(exc.Message, "SReader", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
 
+                }
+                else
+                {
+                    // Adding one maps mask index 0 (EPC) to Bank 1, which matches the Reserved-first
+                    // order of cbRegion.
+                    Bank maskBank = (Bank)(cbMaskRegion.SelectedIndex + 1);
+                    int maskPointer = Convert.ToInt32(tbMaskAdr.Text);
+                    int maskLength = Convert.ToInt32(tbMaskLen.Text);
+                    byte[] maskData = HexStringToByteArray(tbMaskData.Text);
+                    try
+                    {
+                        Select selectTemp=new Select(maskBank,maskPointer,maskLength,maskData);
+                        reader.WriteMemory(null, wMessage, selectTemp);
+                        MessageBox.Show("Success", "SReader", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                    catch (Exception exc)
+                    {
+                        MessageBox.Show(exc.Message, "SReader", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
+                }
             }
-            else
+            catch (Exception exc)
             {
-                // Adding one maps mask index 0 (EPC) to Bank 1, which matches the Reserved-first
-                // order of cbRegion.
-                Bank maskBank = (Bank)(cbMaskRegion.SelectedIndex + 1);
-                int maskPointer = Convert.ToInt32(tbMaskAdr.Text);
-                int maskLength = Convert.ToInt32(tbMaskLen.Text);
-                byte[] maskData = HexStringToByteArray(tbMaskData.Text);
-                try
-                {
-                    Select selectTemp=new Select(maskBank,maskPointer,maskLength,maskData);
-                    reader.WriteMemory(null, wMessage, selectTemp);
-                    MessageBox.Show("Success", "SReader", MessageBoxButton.OK, MessageBoxImage.Information);
-                }
-                catch (Exception exc)
-                {
-                    MessageBox.Show(exc.Message, "SReader", MessageBoxButton.OK, MessageBoxImage.Error);
-                }
+                MessageBox.Show(exc.Message, "SReader", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -288,32 +295,32 @@ namespace SReaderWPF
                 MessageBox.Show("Wrong epc", "Error");
                 return;
             }
-            byte[] epc = HexStringToByteArray(tbEPC.Text);
-            // Kill stays the lock target if none of the bank radio buttons is checked.
-            LockBank lockbank=LockBank.Kill;
-            if (rbKill.IsChecked.Value)
-            {
-                lockbank = LockBank.Kill;
-            }
-            else if (rbAccess.IsChecked.Value)
-            {
-                lockbank = LockBank.Access;
-            }
-            else if (rbEpc.IsChecked.Value)
-            {
-                lockbank = LockBank.Epc;
-            }
-            else if (rbUser.IsChecked.Value)
-            {
-                lockbank = LockBank.UserMemory;
-            }
-            int lockType = cbsetprotect.SelectedIndex;
-            byte[] acc = HexStringToByteArray(tbAccessPass.Text);
-            // byte to int
-            int accessPass = Convert.ToInt32(tbAccessPass.Text, 16);
-            Console.WriteLine("acc:" + accessPass);
             try
             {
+                byte[] epc = HexStringToByteArray(tbEPC.Text);
+                // Kill stays the lock target if none of the bank radio buttons is checked.
+                LockBank lockbank=LockBank.Kill;
+                if (rbKill.IsChecked.Value)
+                {
+                    lockbank = LockBank.Kill;
+                }
+                else if (rbAccess.IsChecked.Value)
+                {
+                    lockbank = LockBank.Access;
+                }
+                else if (rbEpc.IsChecked.Value)
+                {
+                    lockbank = LockBank.Epc;
+                }
+                else if (rbUser.IsChecked.Value)
+                {
+                    lockbank = LockBank.UserMemory;
+                }
+                int lockType = cbsetprotect.SelectedIndex;
+                byte[] acc = HexStringToByteArray(tbAccessPass.Text);
+                // byte to int
+                int accessPass = Convert.ToInt32(tbAccessPass.Text, 16);
+                Console.WriteLine("acc:" + accessPass);
                 // A null Select means the tag is matched by the EPC alone.
                 reader.LockTag(lockbank, lockType, accessPass, epc, null);
                 MessageBox.Show("Success", "SReader", MessageBoxButton.OK, MessageBoxImage.Information);

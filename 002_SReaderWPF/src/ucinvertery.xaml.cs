@@ -295,8 +295,9 @@ namespace SReaderWPF
             // Each run makes a new event, so a Stop that waits on it can only be released by the
             // thread that is running now.
             asyncStoppedEvent = new ManualResetEvent(false);  //每启动一个线程就生成一个新的事件
-            //获取参数必须在该线程中获取，否则出现交叉访问问题
-            this.Dispatcher.BeginInvoke(new ThreadStart(delegate
+            try{
+            //获取参数必须在该线程中获取，否则出现交叉访问问题；Invoke 等参数取完再开始读卡，取参数出错时由下面的 catch 处理
+            this.Dispatcher.Invoke(new ThreadStart(delegate
             {
                 q = Convert.ToInt32(cbQ.SelectedIndex);
                 session = cbSession.SelectedIndex;
@@ -324,9 +325,9 @@ namespace SReaderWPF
                     Gen2.Bank b = (Gen2.Bank)(cbSelectBank.SelectedIndex + 1); //选择时 bank为2~4, Gen2.Bank 中枚举为1~3
                     int selAddr = Convert.ToInt32(tbSelectAddr.Text);
                     int selLen = Convert.ToInt32(tbSelectLen.Text);
-                    string temp = tbSelectData.Text;
-                    // An odd-length hex string is padded on the right with "0". For example, "ABC"
-                    // becomes "ABC0", which is the two bytes AB C0.
+                    string temp = tbSelectData.Text.Replace(" ", "");
+                    // Spaces are dropped, then an odd-length hex string is padded on the right with
+                    // "0". For example, "AB C" becomes "ABC0", which is the two bytes AB C0.
                     if (temp.Length % 2 != 0)
                         temp += "0";
                     byte[] seldata = HexStringToByteArray(temp);
@@ -337,7 +338,6 @@ namespace SReaderWPF
             // Stop only waits on asyncStoppedEvent while this flag is true. If Stop runs before
             // this line, it does not wait.
             isReading = true;
-            try{
             // The loop runs until Stop clears isRead. Each pass runs one inventory round on one
             // antenna.
             while (isRead)
