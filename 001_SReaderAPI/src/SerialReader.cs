@@ -174,6 +174,7 @@ namespace SReaderAPI {
         {
             handlerRemove();            
             isReal = false;
+            Gpi_Listeners_stop();
             if (gpio_thread != null)
             {
                 gpio_thread.Abort();

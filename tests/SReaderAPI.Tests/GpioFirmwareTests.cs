@@ -41,6 +41,9 @@ namespace SReaderAPI.Tests
                 r.SetGPO(1, 0, 0);
                 Assert.Empty(WaitFor(pins, 1));
                 Assert.Equal(0, errors);
+
+                r.Gpi_Listeners_start();
+                r.ShutDown();
             }
         }
 
