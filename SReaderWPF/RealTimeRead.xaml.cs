@@ -9,7 +9,7 @@ using SReaderAPI;
 namespace SReaderWPF
 {
     /// <summary>
-    /// ucRealTimeRead.xaml 的交互逻辑
+    /// RealTimeRead.xaml 的交互逻辑
     /// </summary>
     public partial class RealTimeRead : UserControl
     {

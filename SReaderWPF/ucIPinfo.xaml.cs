@@ -8,7 +8,7 @@ using System.Threading;
 namespace SReaderWPF
 {
     /// <summary>
-    /// uIPinfo.xaml 的交互逻辑
+    /// ucIPinfo.xaml 的交互逻辑
     /// </summary>
     public partial class ucIPinfo : UserControl
     {

@@ -5,7 +5,7 @@ using SReaderAPI;
 namespace SReaderWPF
 {
     /// <summary>
-    /// uILockTag.xaml 的交互逻辑
+    /// ucLockTag.xaml 的交互逻辑
     /// </summary>
     public partial class ucLockTag : UserControl
     {
