@@ -5,7 +5,7 @@ namespace SReaderAPI.Tests
     public class ConnectTests
     {
         [Fact]
-        public void L1_ConnectOverTcpReadsTheReadersIdentity()
+        public void ConnectOverTcpReadsTheReadersIdentity()
         {
             using (var f = new ReaderFixture())
             {

@@ -19,7 +19,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L12_GpoLevelsReachTheGpiListener()
+        public void GpoLevelsReachTheGpiListener()
         {
             using (var f = new ReaderFixture())
             {
@@ -48,7 +48,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L13_FirmwareUpdateSendsTheWholeFile()
+        public void FirmwareUpdateSendsTheWholeFile()
         {
             using (var f = new ReaderFixture())
             {

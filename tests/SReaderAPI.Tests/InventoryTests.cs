@@ -29,7 +29,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L6_InventoryRaisesEachTagAtTheAntenna()
+        public void InventoryRaisesEachTagAtTheAntenna()
         {
             using (var f = new ReaderFixture())
             {
@@ -50,7 +50,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L7_InventoryMixReadsEachTagsData()
+        public void InventoryMixReadsEachTagsData()
         {
             using (var f = new ReaderFixture())
             {
@@ -61,7 +61,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L8_RealTimeModePushesTags()
+        public void RealTimeModePushesTags()
         {
             using (var f = new ReaderFixture())
             {

@@ -9,7 +9,7 @@ namespace SReaderAPI.Tests
     public class SettingsTests
     {
         [Fact]
-        public void L2_ConnectOverASerialPortAtTheRateSet()
+        public void ConnectOverASerialPortAtTheRateSet()
         {
             var sim = ReaderFixture.StartSim();
             string pty = Path.Combine(Path.GetTempPath(), "sreader-pty-" + sim.Address);
@@ -36,7 +36,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L3_RadioSettingsReadBack()
+        public void RadioSettingsReadBack()
         {
             using (var f = new ReaderFixture())
             {
@@ -68,7 +68,7 @@ namespace SReaderAPI.Tests
         [Theory]
         [InlineData(38, new[] { 1, 8 }, 0x81)]
         [InlineData(39, new[] { 1, 8 }, 0x81)]
-        public void L3_AntennaMaskPerModule(int module, int[] ants, int mask)
+        public void AntennaMaskPerModule(int module, int[] ants, int mask)
         {
             using (var f = new ReaderFixture(module))
             {
@@ -79,7 +79,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L4_OperatingSettingsReadBack()
+        public void OperatingSettingsReadBack()
         {
             using (var f = new ReaderFixture())
             {
@@ -112,7 +112,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L5_SetIpThenGetIp()
+        public void SetIpThenGetIp()
         {
             using (var f = new ReaderFixture())
             {

@@ -23,7 +23,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L9_ReadSingleEpcAndReadByEpcAndBySelect()
+        public void ReadSingleEpcAndReadByEpcAndBySelect()
         {
             using (var f = new ReaderFixture())
             {
@@ -40,7 +40,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L10_WriteMemoryByEpcAndBySelectAndWriteEpc()
+        public void WriteMemoryByEpcAndBySelectAndWriteEpc()
         {
             using (var f = new ReaderFixture())
             {
@@ -58,7 +58,7 @@ namespace SReaderAPI.Tests
         }
 
         [Fact]
-        public void L11_LockKillAndErase()
+        public void LockKillAndErase()
         {
             using (var f = new ReaderFixture())
             {
