@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Runtime.CompilerServices;
-using System.Security.Principal;
 using System.IO;
 
 namespace SReaderAPI {
@@ -205,11 +204,9 @@ namespace SReaderAPI {
                Crc = (UInt16)(Crc ^ (message[i] & 0xFF));
                for (j = 0; j < 8; j++) 
                {  
-                  if ((1) == (Crc & 1)) 
+                  if (1 == (Crc & 1)) 
                   { 
-                     UInt16 temp1 = (UInt16)(Crc >> 1);
-                     UInt16 temp2 = (UInt16)(temp1 ^ polynomial);
-                     Crc = temp2; 
+                     Crc = (Crc >> 1) ^ polynomial;
                   } 
                   else 
                   {   
@@ -230,16 +227,14 @@ namespace SReaderAPI {
             byte[] b = new byte[256];
             int beg_i=1;
             int receive_num=0;
-            int rece_num = 0;
             int len=0;
-            int message_len=0;
             int message_addr=0;
 
             try
             {
                 do
                 {
-                    rece_num = _serialPort.ReceiveBytes(beg_i, buf, 0);
+                    _serialPort.ReceiveBytes(beg_i, buf, 0);
                     len = buf[0];
                 } while (len<5);
 
@@ -376,7 +371,7 @@ namespace SReaderAPI {
         {
             int pre_len = 0x01;
             int receive_num = 0;
-            int rece_num = _serialPort.ReceiveBytes(pre_len, m.data, 0);
+            _serialPort.ReceiveBytes(pre_len, m.data, 0);
             int len = m.data[0];
             try
             {
@@ -576,18 +571,14 @@ namespace SReaderAPI {
             if (1 == readmode)
                 throw new ReaderCommException("The current reader is in real-time mode, this command is not supported");
             int band = ReaderRegion.getRegion(region);
-            int maxFreq=0;
-            int minFreq=0;
-                maxFreq = ReaderRegion.getRegionMaxFre(region);
-                minFreq = ReaderRegion.getRegionMinFre(region);
-            int temp1 = maxFreq | band;
-            int temp2 = minFreq;
+            int maxFreq = ReaderRegion.getRegionMaxFre(region);
+            int minFreq = ReaderRegion.getRegionMinFre(region);
 
             Message send = new Message();
             send.setu8(0xFF);
             send.setu8(0x22);
-            send.setu8(temp1);
-            send.setu8(temp2);
+            send.setu8(maxFreq | band);
+            send.setu8(minFreq);
 
             SendTimeout(timeout, send);
             
@@ -741,9 +732,7 @@ namespace SReaderAPI {
             Message send = new Message();
             send.setu8(0xFF);
             send.setu8(0x78);
-            int temp = 0x80;
-            temp |= time;
-            send.setu8(temp);
+            send.setu8(0x80 | time);
             SendTimeout(timeout, send);
             int code = send.getu8at(3);
             if (code != 0)
@@ -798,8 +787,7 @@ namespace SReaderAPI {
             {
                 throw new ReaderCommException("Does not support this feature");
             }
-            int op = 0;
-            if (enable) op = 1; else op = 0; 
+            int op = enable ? 1 : 0;
             Message send = new Message();
             send.setu8(0xFF);
             send.setu8(0x90);
@@ -1013,15 +1001,8 @@ namespace SReaderAPI {
             param.AdrTid = send.getu8();
             param.LenTid = send.getu8();
 
-            bool isTid = false;
-            bool isFilter = false;
-            if (ml > 0)
-                isFilter = true;
-            if (param.LenTid > 0)
-                isTid = true;
-
-            param.IsFilter = isFilter;
-            param.IsTid = isTid;
+            param.IsFilter = ml > 0;
+            param.IsTid = param.LenTid > 0;
             return param;
         }
         public override int[] GetPortReadPower()
@@ -1441,7 +1422,6 @@ namespace SReaderAPI {
                 return;
             int count = 1;
 
-            int num = m.getu8at(3);
             m.readIndex = 4;
             int intant = m.getu8();
             if (module == 32 || module == 38 || module == 39)
@@ -1736,7 +1716,6 @@ namespace SReaderAPI {
                 int mix = send.getu8at(6) & 0x80;
                 if (mix == 0)
                 {
-                    t = null;
                     t = new TagData();
                     TagDataParse_mix(send, mix, t);
                 }
@@ -2066,16 +2045,16 @@ namespace SReaderAPI {
                 send.setu8(epclen);
                 send.setbytes(epcData);
                 send.setu8((int)block.bank);
-                send.setu8((int)block.wordPtr);
-                send.setu8((int)block.len);
+                send.setu8(block.wordPtr);
+                send.setu8(block.len);
                 send.setu32(block.accessPassword);
             }
             else
             {
                 send.setu8(0xff);
                 send.setu8((int)block.bank);
-                send.setu8((int)block.wordPtr);
-                send.setu8((int)block.len);
+                send.setu8(block.wordPtr);
+                send.setu8(block.len);
                 send.setu32(block.accessPassword);
                 send.setu8((int)filter.bank);
                 send.setu16(filter.maskAdr);
@@ -2180,7 +2159,7 @@ namespace SReaderAPI {
                gpio_init();
            }
            isGpi =true;
-           gpio_thread = new Thread (Recive);
+           gpio_thread = new Thread (ReceiveGpio);
            gpio_thread.IsBackground = true;
            gpio_thread.Start();
         }
@@ -2198,10 +2177,9 @@ namespace SReaderAPI {
                 thread.Join();
             gpio_thread = null;
         }
-        private void Recive()
+        private void ReceiveGpio()
         {
             Gpio_Pin gpio = null;
-            int eeee=0;
             try
             {
                 while (isGpi)
@@ -2212,7 +2190,6 @@ namespace SReaderAPI {
                     {
                         break;
                     }
-                    eeee++;
                     gpio = new Gpio_Pin();
                     gpio.Id = b[3];
                     gpio.High = b[4];
@@ -2270,7 +2247,6 @@ namespace SReaderAPI {
                 FileInfo _firmwareFile = new FileInfo(firmwarePath);
                 long _firmwareLength = _firmwareFile.Length;
                 int rt_code = 0;
-                UInt32 d = 0;
                 while (_firmwareLength > 0)
                 {
                     byte[] data = br.ReadBytes(240);
@@ -2280,7 +2256,6 @@ namespace SReaderAPI {
                     rt_code = writeFlash(data.Length, data, 0);
                     if (rt_code < 0)
                         throw new ArgumentException("failed");
-                    d += (uint)data.Length;
                     _firmwareLength -= data.Length;
                 }
             }
