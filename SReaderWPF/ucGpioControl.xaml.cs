@@ -35,7 +35,7 @@ namespace SReaderWPF
         int tagNumber = 0;
         int total = 0;
         /// <summary>
-        /// Milliseconds shown as read time; each 50 ms tick of threadingTimer2 adds 50, and only
+        /// Milliseconds shown as read time; each 50 ms tick of threadingTimer adds 50, and only
         /// Clear resets it.
         /// </summary>
         int time = 0;
@@ -44,8 +44,8 @@ namespace SReaderWPF
         /// non-null reader.
         /// </summary>
         bool isFirst = false;
-        System.Timers.Timer threadingTimer;
-        System.Threading.Timer threadingTimer2;
+        System.Timers.Timer readTimeoutTimer;
+        System.Threading.Timer threadingTimer;
         public ucGpioControl()
         {
             InitializeComponent();
@@ -105,24 +105,24 @@ namespace SReaderWPF
         private void getAnt()
         {
             ReaderInfo info = reader.GetReaderInfo();
-            int mul = info.Ant;
+            int ant = info.Ant;
 
-            if ((mul & (1 << 0)) != 0)
+            if ((ant & (1 << 0)) != 0)
                 cbAnt1.IsChecked = true;
             else
                 cbAnt1.IsChecked = false;
 
-            if ((mul & (1 << 1)) != 0)
+            if ((ant & (1 << 1)) != 0)
                 cbAnt2.IsChecked = true;
             else
                 cbAnt2.IsChecked = false;
 
-            if ((mul & (1 << 2)) != 0)
+            if ((ant & (1 << 2)) != 0)
                 cbAnt3.IsChecked = true;
             else
                 cbAnt3.IsChecked = false;
 
-            if ((mul & (1 << 3)) != 0)
+            if ((ant & (1 << 3)) != 0)
                 cbAnt4.IsChecked = true;
             else
                 cbAnt4.IsChecked = false;
@@ -153,7 +153,7 @@ namespace SReaderWPF
         /// Runs once, 3000 ms after a trigger, and ends the scan loop in startRead by clearing
         /// isRead.
         /// </summary>
-        private void theout(Object source, System.Timers.ElapsedEventArgs e)
+        private void readTimeout(Object source, System.Timers.ElapsedEventArgs e)
         {
             isRead = false;
         }
@@ -162,7 +162,7 @@ namespace SReaderWPF
         /// Fires every 50 ms on a pool thread; time is changed on the dispatcher so only the UI
         /// thread touches it.
         /// </summary>
-        private void theout1(Object source)
+        private void readTimeTick(Object source)
         {
             this.Dispatcher.BeginInvoke(new ThreadStart(() =>
             {
@@ -186,17 +186,17 @@ namespace SReaderWPF
                 isThread = true;
                 // The 50 ms display timer starts at once (due time 0), before the thread, and is
                 // disposed by startRead when the loop ends or fails.
-                threadingTimer2 = new System.Threading.Timer(theout1, null, 0, 50);
+                threadingTimer = new System.Threading.Timer(readTimeTick, null, 0, 50);
 
                 thread = new Thread(startRead);
                 thread.IsBackground = true;
                 thread.Start();
 
                 //:创建定时器
-                threadingTimer = new System.Timers.Timer(3000);
-                threadingTimer.Elapsed += new ElapsedEventHandler(theout);
-                threadingTimer.AutoReset = false;
-                threadingTimer.Enabled = true;
+                readTimeoutTimer = new System.Timers.Timer(3000);
+                readTimeoutTimer.Elapsed += new ElapsedEventHandler(readTimeout);
+                readTimeoutTimer.AutoReset = false;
+                readTimeoutTimer.Enabled = true;
             }
         }
 
@@ -248,7 +248,7 @@ namespace SReaderWPF
             int g1 = 0;
             int g2 = 0;
             int g3 = 0;
-            int time = 0;
+            int holdTime = 0;
             int level = 0;
             if ((bool)cbGPO1.IsChecked)
                 g1 = 1;
@@ -257,7 +257,7 @@ namespace SReaderWPF
             if ((bool)cbGPO3.IsChecked)
                 g3 = 1;
             // The index doubles as the time value since the list holds 0 to 5 in order.
-            time = cbTime.SelectedIndex;
+            holdTime = cbTime.SelectedIndex;
 
             if ((bool)rbHigh.IsChecked)
                 level = 1;
@@ -267,11 +267,11 @@ namespace SReaderWPF
             try
             {
                 if (1 == g1)
-                    reader.SetGPO(1, level, time);
+                    reader.SetGPO(1, level, holdTime);
                 if (1 == g2)
-                    reader.SetGPO(2, level, time);
+                    reader.SetGPO(2, level, holdTime);
                 if (1 == g3)
-                    reader.SetGPO(3, level, time);
+                    reader.SetGPO(3, level, holdTime);
                 MessageBox.Show("Success", "SReader", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
@@ -299,15 +299,15 @@ namespace SReaderWPF
         /// </summary>
         private void startRead()
         {
-            // Session 4 and target 1 are passed as the trailing comments label them: S2 and B.
-            int session = 4;                //S2
-            int target = 1;                 //B
+            // Q 4 and session 1, as the inventory tab starts with.
+            int q = 4;
+            int session = 1;
             SReaderAPI.Gen2.InventryValue iv = null;
 
             try
             {
 
-                iv = new SReaderAPI.Gen2.InventryValue(session, target);
+                iv = new SReaderAPI.Gen2.InventryValue(q, session);
                 while (isRead)
                 {
                     reader.Inventry(iv, null);
@@ -316,13 +316,13 @@ namespace SReaderWPF
             catch (Exception ex)
             {
                 isThread = false;
-                threadingTimer2.Dispose();
+                threadingTimer.Dispose();
                 MessageBox.Show("Error:" + ex.Message, "SReader", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             isThread = false;
 
-            threadingTimer2.Dispose();
+            threadingTimer.Dispose();
         }
 
         /// <summary>

@@ -169,7 +169,7 @@ namespace SReaderWPF
         private void btnSelectFile_Click(object sender, RoutedEventArgs e)
         {
             openFile.ShowDialog();
-            this.tbUpdateFile.Text = openFile.FileName.ToString();
+            this.tbUpdateFile.Text = openFile.FileName;
         }
 
         String path = null;
@@ -240,7 +240,7 @@ namespace SReaderWPF
                 // The timer is created after the thread starts. If the update finishes first, the
                 // queued cleanup runs on the UI thread only after this handler returns, so
                 // threadingTimer is already set by then.
-                threadingTimer = new System.Threading.Timer(theout_bar, null, 0, 500);
+                threadingTimer = new System.Threading.Timer(updateBarTick, null, 0, 500);
                 
             }
         }
@@ -248,9 +248,9 @@ namespace SReaderWPF
         /// <summary>
         /// Timer callbacks run on pool threads, so the bar is changed only through the Dispatcher.
         /// </summary>
-        private void theout_bar(object sender)
+        private void updateBarTick(object sender)
         {
-            Console.WriteLine("theout_bar");
+            Console.WriteLine("updateBarTick");
             this.Dispatcher.BeginInvoke(new ThreadStart(() =>
             {
    
@@ -258,7 +258,7 @@ namespace SReaderWPF
                 // the timer was disposed.
                 if (pgbUpdate.Value < pgbUpdate.Maximum)
                 {
-                    Console.WriteLine("theout_bar:" + pgbUpdate.Value);
+                    Console.WriteLine("updateBarTick:" + pgbUpdate.Value);
                     pgbUpdate.Value++;
                 }
                 

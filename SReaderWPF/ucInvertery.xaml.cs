@@ -209,10 +209,7 @@ namespace SReaderWPF
                 gbFilter.IsEnabled = false;
             }
 
-            if (reader == null)
-                this.reader = null;
-            else
-                this.reader = reader;
+            this.reader = reader;
             try
             {
                 if (reader != null && !isFirst)
@@ -282,7 +279,7 @@ namespace SReaderWPF
 
         private void startRead()
         {
-            int q= 4, session =1,time=20;
+            int q= 4, session =1,scanTime=20;
             Gen2.InventryValue iv = null;
             Gen2.EmbedTagOp ito = null;
             int ant_index = 0;
@@ -299,12 +296,12 @@ namespace SReaderWPF
             //获取参数必须在该线程中获取，否则出现交叉访问问题；Invoke 等参数取完再开始读卡，取参数出错时由下面的 catch 处理
             this.Dispatcher.Invoke(new ThreadStart(delegate
             {
-                q = Convert.ToInt32(cbQ.SelectedIndex);
+                q = cbQ.SelectedIndex;
                 session = cbSession.SelectedIndex;
                 // Index 4 is the "Auto" entry in the session list. It is sent to the reader as
                 // 0xFF.
                 if (4 == session) session = 0xFF;
-                time = cbScanTime.SelectedIndex;
+                scanTime = cbScanTime.SelectedIndex;
                 target = cbTarget.SelectedIndex;
                 if (isMixRead)
                 {
@@ -405,7 +402,7 @@ namespace SReaderWPF
         /// UI thread, and each tick adds 50 ms. Ticks that queue up while the UI is busy are all
         /// still counted.
         /// </summary>
-        public void theout(Object sender)
+        public void readTimeTick(Object sender)
         {
             this.Dispatcher.BeginInvoke(new ThreadStart(delegate
             {
@@ -447,22 +444,22 @@ namespace SReaderWPF
                     if (cbmAnt1.IsChecked.Value)
                     {
                         antList.Add(1);
-                        antTime.Add(Convert.ToInt32(cbAnt1Time.SelectedIndex));
+                        antTime.Add(cbAnt1Time.SelectedIndex);
                     }
                     if (cbmAnt2.IsChecked.Value)
                     {
                         antList.Add(2);
-                        antTime.Add(Convert.ToInt32(cbAnt2Time.SelectedIndex));
+                        antTime.Add(cbAnt2Time.SelectedIndex);
                     }
                     if (cbmAnt3.IsChecked.Value)
                     {
                         antList.Add(3);
-                        antTime.Add(Convert.ToInt32(cbAnt3Time.SelectedIndex));
+                        antTime.Add(cbAnt3Time.SelectedIndex);
                     }
                     if (cbmAnt4.IsChecked.Value)
                     {
                         antList.Add(4);
-                        antTime.Add(Convert.ToInt32(cbAnt4Time.SelectedIndex));
+                        antTime.Add(cbAnt4Time.SelectedIndex);
                     }
                 }
                 if ((38 == module) || (39 == module))
@@ -470,22 +467,22 @@ namespace SReaderWPF
                     if (cbmAnt5.IsChecked.Value)
                     {
                         antList.Add(5);
-                        antTime.Add(Convert.ToInt32(cbAnt5Time.SelectedIndex));
+                        antTime.Add(cbAnt5Time.SelectedIndex);
                     }
                     if (cbmAnt6.IsChecked.Value)
                     {
                         antList.Add(6);
-                        antTime.Add(Convert.ToInt32(cbAnt6Time.SelectedIndex));
+                        antTime.Add(cbAnt6Time.SelectedIndex);
                     }
                     if (cbmAnt7.IsChecked.Value)
                     {
                         antList.Add(7);
-                        antTime.Add(Convert.ToInt32(cbAnt7Time.SelectedIndex));
+                        antTime.Add(cbAnt7Time.SelectedIndex);
                     }
                     if (cbmAnt8.IsChecked.Value)
                     {
                         antList.Add(8);
-                        antTime.Add(Convert.ToInt32(cbAnt8Time.SelectedIndex));
+                        antTime.Add(cbAnt8Time.SelectedIndex);
                     }
                 }
                 if (39 == module)
@@ -493,42 +490,42 @@ namespace SReaderWPF
                     if (cbmAnt9.IsChecked.Value)
                     {
                         antList.Add(9);
-                        antTime.Add(Convert.ToInt32(cbAnt9Time.SelectedIndex));
+                        antTime.Add(cbAnt9Time.SelectedIndex);
                     }
                     if (cbmAnt10.IsChecked.Value)
                     {
                         antList.Add(10);
-                        antTime.Add(Convert.ToInt32(cbAnt10Time.SelectedIndex));
+                        antTime.Add(cbAnt10Time.SelectedIndex);
                     }
                     if (cbmAnt11.IsChecked.Value)
                     {
                         antList.Add(11);
-                        antTime.Add(Convert.ToInt32(cbAnt11Time.SelectedIndex));
+                        antTime.Add(cbAnt11Time.SelectedIndex);
                     }
                     if (cbmAnt12.IsChecked.Value)
                     {
                         antList.Add(12);
-                        antTime.Add(Convert.ToInt32(cbAnt12Time.SelectedIndex));
+                        antTime.Add(cbAnt12Time.SelectedIndex);
                     }
                     if (cbmAnt13.IsChecked.Value)
                     {
                         antList.Add(13);
-                        antTime.Add(Convert.ToInt32(cbAnt13Time.SelectedIndex));
+                        antTime.Add(cbAnt13Time.SelectedIndex);
                     }
                     if (cbmAnt14.IsChecked.Value)
                     {
                         antList.Add(14);
-                        antTime.Add(Convert.ToInt32(cbAnt14Time.SelectedIndex));
+                        antTime.Add(cbAnt14Time.SelectedIndex);
                     }
                     if (cbmAnt15.IsChecked.Value)
                     {
                         antList.Add(15);
-                        antTime.Add(Convert.ToInt32(cbAnt15Time.SelectedIndex));
+                        antTime.Add(cbAnt15Time.SelectedIndex);
                     }
                     if (cbmAnt16.IsChecked.Value)
                     {
                         antList.Add(16);
-                        antTime.Add(Convert.ToInt32(cbAnt16Time.SelectedIndex));
+                        antTime.Add(cbAnt16Time.SelectedIndex);
                     }
                 }
                 
@@ -552,7 +549,7 @@ namespace SReaderWPF
 
                 // The timer starts at once and fires every 50 ms. The elapsed time it shows is
                 // this count, not a measured time.
-                threadingTimer = new System.Threading.Timer(this.theout, null, 0, 50);    //50ms
+                threadingTimer = new System.Threading.Timer(this.readTimeTick, null, 0, 50);    //50ms
                 
                 btnInvertry.Content = "Stop";
                 isStart = true;

@@ -30,12 +30,12 @@ namespace SReaderWPF
             cbRegion.ItemsSource = regionItems;
             cbRegion.SelectedIndex = 1;
             // init mask data
-            List<String> regionItems2 = new List<string>();
+            List<String> maskRegionItems = new List<string>();
             // Reserved is left out of the mask list, so the mask index is shifted by one before it
             // is cast to Bank.
-            regionItems2.Add("EPC");
-            regionItems2.Add("TID");
-            regionItems2.Add("USER");
+            maskRegionItems.Add("EPC");
+            maskRegionItems.Add("TID");
+            maskRegionItems.Add("USER");
             // init lock tag
             List<String> setprotectItems = new List<string>();
             // The selected index is passed unchanged to LockTag as the lock type, so this order is
@@ -46,7 +46,7 @@ namespace SReaderWPF
             setprotectItems.Add("Lock Forever");
             cbsetprotect.ItemsSource = setprotectItems;
             cbsetprotect.SelectedIndex = 0;
-            cbMaskRegion.ItemsSource = regionItems2;
+            cbMaskRegion.ItemsSource = maskRegionItems;
             cbMaskRegion.SelectedIndex = 0;
             
             rbEPC.IsChecked = true;
@@ -114,16 +114,15 @@ namespace SReaderWPF
             }
             try
             {
-                byte[] data = new byte[200];
                 // exe write epc with pc
                 byte epcLength = Convert.ToByte(tbEpc.Text.Length / 2);
-                data = HexStringToByteArray(tbEpc.Text);
+                byte[] data = HexStringToByteArray(tbEpc.Text);
                 Console.WriteLine("length:" + epcLength);
                 Console.WriteLine("length11:" + data.Length);
                 int accessPWD = Convert.ToInt32(tbPassWord.Text, 16);
                 // The length is passed in words. For example, 24 hex characters give 12 bytes, and
                 // 12 / 2 = 6 words.
-                WriteData message = new WriteData((byte)(epcLength/2), data, accessPWD);
+                WriteData message = new WriteData(epcLength/2, data, accessPWD);
                 reader.WriteEPC(message);
                 MessageBox.Show("Success", "SReader", MessageBoxButton.OK, MessageBoxImage.Information);
             }
@@ -142,7 +141,7 @@ namespace SReaderWPF
             s = s.Replace(" ", "");
             byte[] buffer = new byte[s.Length / 2];
             for (int i = 0; i < s.Length; i += 2)
-                buffer[i / 2] = (byte)Convert.ToByte(s.Substring(i, 2), 16);
+                buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
             return buffer;
         }
         /// <summary>
