@@ -14,7 +14,7 @@ namespace SReaderAPI.Tests
             var sim = ReaderFixture.StartSim();
             string pty = Path.Combine(Path.GetTempPath(), "sreader-pty-" + sim.Address);
             File.Delete(pty);
-            var socat = Process.Start("socat", "pty,raw,echo=0,link=" + pty + " tcp:" + sim.Address + ":8090");
+            var socat = Process.Start("socat", "pty,raw,echo=0,link=" + pty + " tcp:" + sim.Address + ":" + ReaderSim.SimReader.CommandPort);
             try
             {
                 for (int i = 0; i < 50 && !File.Exists(pty); i++)
