@@ -1423,9 +1423,9 @@ namespace SReaderAPI {
             int count = 1;
 
             m.readIndex = 4;
-            int intant = m.getu8();
+            int ant = m.getu8();
             if (module == 32 || module == 38 || module == 39)
-                intant = antParse(intant);
+                ant = antParse(ant);
 
             if (module == 16)
             {
@@ -1445,7 +1445,7 @@ namespace SReaderAPI {
                 m.getbytes(epcid, epclen);
                 int rssi = m.getu8();
 
-                TagData tag = new TagData(intant, count, epclen, rssi, epcid); 
+                TagData tag = new TagData(ant, count, epclen, rssi, epcid); 
                 OnTagRead(tag);
             }
         }
@@ -2087,14 +2087,14 @@ namespace SReaderAPI {
 	
             SendTimeout(timeout, send);
             send.readIndex = 4;
-            int intant = send.getu8();
+            int ant = send.getu8();
             int count = send.getu8();
             int epclen = send.getu8();
             byte[] epcid=new byte[epclen];
             send.getbytes(epcid, epclen);
             int rssi = send.getu8();
 
-            TagData tag = new TagData(intant, count, epclen, rssi, epcid);     
+            TagData tag = new TagData(ant, count, epclen, rssi, epcid);     
             return tag;
         }
 
